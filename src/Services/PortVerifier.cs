@@ -1,0 +1,27 @@
+using System;
+using MessageBox=System.Windows.MessageBox;
+using System.Windows;
+using Updater.Services;
+using System.Threading;
+using Updater.Services.Commands;
+using System.Threading.Tasks;
+
+namespace Updater.Services
+{
+    public static class PortVerifier
+    {
+        public static async Task<bool> VerifyPort(string port)
+        {
+            var command = new CommandVerifyPort(port);
+            return await command.Execute(new CancellationToken());
+        }
+
+
+        public static async Task<bool> VerifyPort(string port, CancellationToken token)
+        {
+            return await Task.Run(async () => {
+                return await VerifyPort(port);
+                }, token);
+        }
+    }
+}
