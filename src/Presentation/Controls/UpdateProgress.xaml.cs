@@ -11,7 +11,7 @@ namespace Updater.Presentation.Controls
     {
         public static readonly DependencyProperty ProgressProperty = DependencyProperty.Register(
             "Progress", typeof(int),
-            typeof(UpdateProgress), new PropertyMetadata(null));
+            typeof(UpdateProgress), new PropertyMetadata(0));
 
         public int Progress
         {

@@ -45,13 +45,13 @@ namespace Updater.Services.CBOR
             var header = ReadFieldHeader();
 
             // положительные числа
-            if (header.Item1 == FieldType.PositiveInteger)
+            if (header.Item1 == FieldType.PositiveInt)
             {
                 return header.Item2;
             }
 
             // отриц ч: (-1 - n).
-            if (header.Item1 == FieldType.NegativeInteger)
+            if (header.Item1 == FieldType.NegativeInt)
             {
                 return (-1) - header.Item2;
             }
