@@ -1,6 +1,4 @@
 using System;
-using MessageBox=System.Windows.MessageBox;
-using System.Windows;
 using Updater.Services;
 using System.Threading;
 using Updater.Services.Commands;
