@@ -52,6 +52,14 @@ namespace Updater.Tests
             Assert.False(reader.IsEndOfCollection);
             Assert.Equal(10, reader.ReadInt());
             Assert.True(reader.IsEndOfCollection);
+
+            // A skipped integer, map or array leaves the reader at the value after it.
+            reader = new Reader(new MemoryStream(Bytes(
+                0x19, 0x01, 0xF4, 0xA1, 0x61, "a", 0x18, 0x64, 0x82, 0x01, 0x65, "hello", 0x0A)));
+            reader.SkipValue();
+            reader.SkipValue();
+            reader.SkipValue();
+            Assert.Equal(10, reader.ReadInt());
         }
 
         [Fact]

@@ -49,8 +49,10 @@ namespace Updater.Tests
         public void UpdateUploadsTheWholeImageAndReboots()
         {
             _blaster = new Blaster();
-            _service.StartUpdate();
+            // A second pick before the upload begins replaces the first.
+            _service.SetFirmware(new MemoryStream(new byte[300]));
             _service.SetFirmware(new MemoryStream(Firmware));
+            _service.StartUpdate();
 
             ExpectStates(UpdateState.Connect, UpdateState.Connected, UpdateState.Update, UpdateState.Reboot, UpdateState.Done);
             Assert.Equal(100, _progress.Last());

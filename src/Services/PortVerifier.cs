@@ -18,7 +18,7 @@ namespace Updater.Services
         public static async Task<bool> VerifyPort(string port, CancellationToken token)
         {
             return await Task.Run(async () => {
-                return await VerifyPort(port);
+                return await new CommandVerifyPort(port).Execute(token);
                 }, token);
         }
     }

@@ -20,7 +20,11 @@ namespace Updater.Services
         public void SetFirmware(System.IO.Stream value)
         {
             _firmware = value;
-            _firmwareLockSemaphore.Release();
+            // A pick that the update has not taken yet is replaced, not counted twice.
+            if (_firmwareLockSemaphore.CurrentCount == 0)
+            {
+                _firmwareLockSemaphore.Release();
+            }
         }
 
         public void StartUpdate()

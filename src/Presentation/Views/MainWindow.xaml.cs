@@ -130,7 +130,7 @@ namespace Updater.Presentation.Views
             }
             else
             {
-                MessageBox.Show("No zenvolix_firmware.bin is present in the current folder", "No Firmware Found!", MessageBoxButton.OK);
+                MessageBox.Show($"No {Path.GetFileName(fileName)} is present in {Path.GetDirectoryName(fileName)}", "No Firmware Found!", MessageBoxButton.OK);
             }
         }
 

@@ -22,7 +22,23 @@ namespace Updater.Services.CBOR
         public void SkipValue()
         {
             var header = ReadFieldHeader();
-            _stream.Seek(header.Item2, SeekOrigin.Current);
+            // Integers carry their value in the header; strings are followed by their bytes,
+            // arrays by their items and maps by two items a pair.
+            switch (header.Item1)
+            {
+                case FieldType.ByteArray:
+                case FieldType.String:
+                    _stream.Seek(header.Item2, SeekOrigin.Current);
+                    break;
+                case FieldType.Array:
+                case FieldType.Map:
+                    var items = header.Item1 == FieldType.Map ? header.Item2 * 2 : header.Item2;
+                    for (var i = 0; i < items; i++)
+                    {
+                        SkipValue();
+                    }
+                    break;
+            }
         }
 
         public bool IsEndOfCollection
