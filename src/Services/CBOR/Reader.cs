@@ -129,7 +129,7 @@ namespace Updater.Services.CBOR
                 case 4:
                     var uint32 = new byte[4];
                     _stream.Read(uint32, 0, 4);
-                    return (int)IPAddress.NetworkToHostOrder(BitConverter.ToInt32(uint32, 0));
+                    return IPAddress.NetworkToHostOrder(BitConverter.ToInt32(uint32, 0));
                 default:
                     throw new ArgumentException();
             }

@@ -92,7 +92,7 @@ namespace Updater.Services.Commands
 
                 if ((totalUploadedLength % 4096) == 0)
                 {
-                    var percentage = (int)((totalUploadedLength * 100) / totalLength);
+                    var percentage = (totalUploadedLength * 100) / totalLength;
                     Progress?.Invoke(percentage);
                 }
 

@@ -18,7 +18,7 @@ namespace Updater.Services.DFU
             {
                 for (var bitIndex = 0; bitIndex < 8; ++bitIndex)
                 {
-                    var isNeedToXor = (ushort)(crc & 0x8000);
+                    var isNeedToXor = crc & 0x8000;
                     crc <<= 1;
                     if (byteIndex < len)
                     {
