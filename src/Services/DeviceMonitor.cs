@@ -49,7 +49,7 @@ namespace Updater.Services
             return await Task.Run(async () => {
                 while (true)
                 {
-                    var portsAddedCopy = new List<string>();
+                    List<string> portsAddedCopy;
                     lock(portsAdded)
                     {
                         portsAddedCopy = portsAdded.ToList();
@@ -73,7 +73,6 @@ namespace Updater.Services
         {
             var ports = SerialPort.GetPortNames().OrderBy(name => name).Distinct().ToList();
             var added = ports.Except(_ports).ToList();
-            var removed = _ports.Except(ports).ToList();
 
 
             

@@ -91,8 +91,7 @@ namespace Updater.Presentation.Views
             };
             // ShowDialog returns a nullable bool, so only an explicit true counts as a confirmed
             // choice.
-            var result = openFileDialog.ShowDialog();
-            if (result == true)
+            if (openFileDialog.ShowDialog() == true)
             {
                 _model.Firmware = openFileDialog.FileName;
                 var stream = new FileStream(_model.Firmware, FileMode.Open, FileAccess.Read);
@@ -112,8 +111,7 @@ namespace Updater.Presentation.Views
             };
             // Cancelling the dialog returns before any stream is opened, which leaves the
             // service's firmware as it was.
-            var result = openFileDialog.ShowDialog();
-            if (result == true)
+            if (openFileDialog.ShowDialog() == true)
             {
                 fileName = openFileDialog.FileName;
             }

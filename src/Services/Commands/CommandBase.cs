@@ -35,8 +35,7 @@ namespace Updater.Services.Commands
                         port.Write(lineEnding, 0, lineEnding.Length);
                         Thread.Sleep(50);
                         port.DiscardInBuffer();
-                        var result = ExecuteInternal(port, token);
-                        return result;
+                        return ExecuteInternal(port, token);
                     }
                 }
                 catch (System.Exception e)
