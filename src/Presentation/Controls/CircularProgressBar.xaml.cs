@@ -1,7 +1,7 @@
 /*
  * Draws a percentage as a clockwise arc that starts at the top of a circle, with a blurred copy
  * drawn beneath it as a glow. Progress is converted to a sweep angle in _angle. A change to Radius
- * or Progress calls CalulateArc, which recomputes the end point, path sizes and large-arc flag for
+ * or Progress calls CalculateArc, which recomputes the end point, path sizes and large-arc flag for
  * both the sharp path and the glow path. StrokeThickness only adjusts the background ellipse's
  * margin.
  */
@@ -84,15 +84,15 @@ namespace Updater.Presentation.Controls
         private static void OnProgressChanged(DependencyObject sender, DependencyPropertyChangedEventArgs args)
         {
             (sender as CircularProgressBar)._angle = (sender as CircularProgressBar).Progress * 360 / 100;
-            (sender as CircularProgressBar).CalulateArc();
+            (sender as CircularProgressBar).CalculateArc();
         }
 
         private static void OnRadiusChanged(DependencyObject sender, DependencyPropertyChangedEventArgs args)
         {
-            (sender as CircularProgressBar).CalulateArc();
+            (sender as CircularProgressBar).CalculateArc();
         }
 
-        public void CalulateArc()
+        public void CalculateArc()
         {
             // 0 point start
             Point pointStart = new Point(Radius, 0);

@@ -3,14 +3,14 @@ namespace Updater.Services.DFU
     internal static class Crc16
     {
         public static ushort Crc16InitialValue = 0x0000;
-        public static ushort CittPolyminal = 0x1021;
+        public static ushort CcittPolynomial = 0x1021;
 
         public static ushort Calculate(byte[] src, int len)
         {
-            return Calculate(src, len, CittPolyminal, Crc16InitialValue);
+            return Calculate(src, len, CcittPolynomial, Crc16InitialValue);
         }
 
-        public static ushort Calculate(byte[] src, int len, ushort polyminal, ushort initialCrc)
+        public static ushort Calculate(byte[] src, int len, ushort polynomial, ushort initialCrc)
         {
             var crc = initialCrc;
             const int paddingByteCount = 2;
@@ -27,7 +27,7 @@ namespace Updater.Services.DFU
 
                     if (isNeedToXor != 0)
                     {
-                        crc ^= polyminal;
+                        crc ^= polynomial;
                     }
                 }
             }
